@@ -1,0 +1,9 @@
+namespace TrayTest
+{
+	/// <summary>
+	/// Holds no members.
+	/// </summary>
+	class OliveDiagnostics
+	{
+	}
+}
