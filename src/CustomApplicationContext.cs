@@ -74,10 +74,13 @@ namespace TrayTest
 			if (e.Button == MouseButtons.Left)
 			{
 				// NotifyIcon opens its menu only on right click; its non-public ShowContextMenu is
-				// called by reflection so a left click does the same. This throws if the method
-				// cannot be found.
+				// called by reflection so a left click does the same. Where it cannot be found, as
+				// under Mono, the strip is shown at the cursor.
 				var mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-				mi.Invoke(this.notifyIcon, null);
+				if (mi != null)
+					mi.Invoke(this.notifyIcon, null);
+				else
+					this.notifyIcon.ContextMenuStrip.Show(Cursor.Position);
 			}
 		}
 

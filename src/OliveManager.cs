@@ -214,6 +214,13 @@ namespace TrayTest
 			{
 				process.StartInfo.UseShellExecute = true;
 				process.StartInfo.FileName = "http://" + OLIVE_HOST+":"+  port+ "/";
+				// Mono's shell execute finds xdg-open off Windows but never runs it, so it is named
+				// here.
+				if (Environment.OSVersion.Platform == PlatformID.Unix)
+				{
+					process.StartInfo.Arguments = process.StartInfo.FileName;
+					process.StartInfo.FileName = "xdg-open";
+				}
 				process.Start();
 			}
 			catch (Exception e)

@@ -93,8 +93,8 @@ namespace TrayTest
 
 		private void webSocket_Error(object sender, ErrorEventArgs e)
 		{
+			// WebSocket4Net raises Closed after every Error, and webSocket_Closed reopens the socket.
 			Console.WriteLine("Error: " + e.Exception.Message + ", retrying ("+ webSocket.State +")");
-			webSocket.Open();
 			Components.ServerStatus status = new Components.ServerStatus();
 			status.type = Components.ServerStatus.ServerStatusType.UNREACHABLE;
 			// The server is marked unreachable so the icon drops from green.
