@@ -1,6 +1,7 @@
 // Stand-in for the Olive service, which is not here: it serves the status, the status socket and
 // the configuration page on the port of olive.ini, and proxies nothing. Its client listens on a
-// loopback port; its server goes from CONNECTING to CONNECTED a moment after the start.
+// loopback port; its server goes from CONNECTING to CONNECTED a moment after the socket's first
+// client.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -44,6 +45,8 @@ namespace OliveServiceStub
 				string body = e.Request.RawUrl == "/status"
 					? "{\"clientStatus\": " + ClientStatus + ", \"serverStatus\": " + ServerStatus + "}"
 					: "<html><body><h1>Olive</h1><p>Port: " + port + "</p><p>Client: " + ClientStatus + "</p><p>Server: " + ServerStatus + "</p></body></html>";
+				// Mono's WebClient can hang on a kept connection to a service that was stopped.
+				e.Response.KeepAlive = false;
 				e.Response.ContentType = e.Request.RawUrl == "/status" ? "application/json" : "text/html";
 				byte[] bytes = Encoding.UTF8.GetBytes(body);
 				e.Response.ContentLength64 = bytes.Length;
@@ -53,9 +56,13 @@ namespace OliveServiceStub
 			server.Start();
 			Console.WriteLine("OliveService on port " + port + ", client on " + clientPort);
 
+			// The server connects a moment after the socket's first client, and says so over it.
+			var sessions = server.WebSocketServices["/olive"].Sessions;
+			while (sessions.Count == 0)
+				Thread.Sleep(100);
 			Thread.Sleep(2000);
 			serverState = "CONNECTED";
-			server.WebSocketServices["/olive"].Sessions.Broadcast("{\"definition\": \"SERVER_STATUS\", \"response\": " + ServerStatus + "}");
+			sessions.Broadcast("{\"definition\": \"SERVER_STATUS\", \"response\": " + ServerStatus + "}");
 			Thread.Sleep(Timeout.Infinite);
 		}
 	}

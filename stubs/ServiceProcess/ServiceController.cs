@@ -30,42 +30,51 @@ namespace System.ServiceProcess
 			get { return Path.Combine(Path.GetTempPath(), serviceName + ".pid"); }
 		}
 
-		private Process ServiceProcess
+		/// <summary>
+		/// The id of the service's process while it lives, else 0; a process that has ended has
+		/// no folder under /proc.
+		/// </summary>
+		private int ServiceProcessId
 		{
 			get
 			{
 				try
 				{
-					var process = Process.GetProcessById(int.Parse(File.ReadAllText(PidFileName)));
-					return process.HasExited ? null : process;
+					// The file is shared, as other controllers read and write it at any time.
+					using (var reader = new StreamReader(new FileStream(PidFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+					{
+						int id = int.Parse(reader.ReadToEnd());
+						return Directory.Exists("/proc/" + id) ? id : 0;
+					}
 				}
 				catch (Exception)
 				{
-					return null;
+					return 0;
 				}
 			}
 		}
 
 		public ServiceControllerStatus Status
 		{
-			get { return ServiceProcess == null ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running; }
+			get { return ServiceProcessId == 0 ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running; }
 		}
 
 		public void Start()
 		{
-			if (ServiceProcess != null)
+			if (ServiceProcessId != 0)
 				throw new InvalidOperationException(serviceName + " is already running.");
 			var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, serviceName + ".exe") + "\"");
 			startInfo.UseShellExecute = false;
-			File.WriteAllText(PidFileName, Process.Start(startInfo).Id.ToString());
+			using (var writer = new StreamWriter(new FileStream(PidFileName, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)))
+				writer.Write(Process.Start(startInfo).Id);
 		}
 
 		public void Stop()
 		{
-			var process = ServiceProcess;
-			if (process == null)
+			int id = ServiceProcessId;
+			if (id == 0)
 				throw new InvalidOperationException(serviceName + " is not running.");
-			process.Kill();
+			Process.GetProcessById(id).Kill();
 		}
 
 		public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
