@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using STA.Settings;
@@ -53,6 +54,11 @@ namespace TrayTest
 		private int port;
 
 		private bool openOnStart;
+
+		/// <summary>
+		/// The thread that owns the icon; reports arrive on worker threads.
+		/// </summary>
+		private readonly SynchronizationContext uiContext = SynchronizationContext.Current;
 
 		public ServiceControllerStatus CurrentStatus
 		{
@@ -297,7 +303,8 @@ namespace TrayTest
 				}
 			}
 
-			updateState(state);
+			// The icon, its balloons and the state change on the icon's thread, one at a time.
+			uiContext.Post(delegate { updateState(state); }, null);
 		}
 
 		private void updateState(OliveState newState)
