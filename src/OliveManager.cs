@@ -204,10 +204,16 @@ namespace TrayTest
 		private void ServiceCallback(IAsyncResult iar)
 		{
 			var del = (OliveService.ServiceDelegate)iar.AsyncState;
-			// EndInvoke rethrows any exception from PerformAction; in that case working is never
-			// cleared.
-			ServiceControllerStatus currentStatus = del.EndInvoke(iar);
-			this.CurrentStatus = currentStatus;
+			// EndInvoke rethrows any exception from PerformAction, as when the service is not
+			// installed; working is cleared all the same and the status is read again below.
+			try
+			{
+				ServiceControllerStatus currentStatus = del.EndInvoke(iar);
+				this.CurrentStatus = currentStatus;
+			}
+			catch (Exception)
+			{
+			}
 			working = false;
 			handleStatusUpdate();
 		}

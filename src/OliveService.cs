@@ -21,8 +21,10 @@ namespace TrayTest
 		{
 			try
 			{
-				ServiceController controller = new ServiceController(OLIVE_SERVICE_NAME);
-				return controller.Status;
+				using (ServiceController controller = new ServiceController(OLIVE_SERVICE_NAME))
+				{
+					return controller.Status;
+				}
 			}
 			catch (Exception)
 			{
@@ -103,8 +105,12 @@ namespace TrayTest
 				int millisec1 = Environment.TickCount;
 				TimeSpan timeout = TimeSpan.FromMilliseconds(DEFAULT_TIMEOUT);
 
-				controller.Stop();
-				controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+				// Stop throws on a stopped service, which then only starts.
+				if (controller.Status != ServiceControllerStatus.Stopped)
+				{
+					controller.Stop();
+					controller.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+				}
 
 				// count the rest of the timeout
 				int millisec2 = Environment.TickCount;

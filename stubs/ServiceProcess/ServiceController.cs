@@ -1,6 +1,7 @@
 // Stand-in for the Windows service manager, which Mono implements only on Windows: a service is
 // the program named after it in this program's folder, run by Mono, and its process id is kept in
-// a file so that every controller, in every process, sees the same service.
+// a file so that every controller, in every process, sees the same service. Without that program
+// the service is not installed, and its status cannot be read.
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -16,13 +17,18 @@ namespace System.ServiceProcess
 		Paused = 7
 	}
 
-	class ServiceController
+	class ServiceController : ComponentModel.Component
 	{
 		private readonly string serviceName;
 
 		public ServiceController(string name)
 		{
 			serviceName = name;
+		}
+
+		private string ProgramFileName
+		{
+			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, serviceName + ".exe"); }
 		}
 
 		private string PidFileName
@@ -56,14 +62,19 @@ namespace System.ServiceProcess
 
 		public ServiceControllerStatus Status
 		{
-			get { return ServiceProcessId == 0 ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running; }
+			get
+			{
+				if (!File.Exists(ProgramFileName))
+					throw new InvalidOperationException(serviceName + " is not installed.");
+				return ServiceProcessId == 0 ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running;
+			}
 		}
 
 		public void Start()
 		{
-			if (ServiceProcessId != 0)
+			if (Status != ServiceControllerStatus.Stopped)
 				throw new InvalidOperationException(serviceName + " is already running.");
-			var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, serviceName + ".exe") + "\"");
+			var startInfo = new ProcessStartInfo("mono", "\"" + ProgramFileName + "\"");
 			startInfo.UseShellExecute = false;
 			using (var writer = new StreamWriter(new FileStream(PidFileName, FileMode.Create, FileAccess.Write, FileShare.ReadWrite)))
 				writer.Write(Process.Start(startInfo).Id);

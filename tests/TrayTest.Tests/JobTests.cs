@@ -180,6 +180,19 @@ namespace TrayTest.Tests
 			Assert.True(Tray.WaitFor(() => OliveService.CurrentStatus() == ServiceControllerStatus.Stopped));
 			Assert.True(tray.Shows(Color.Red));
 
+			// A start that fails, here as the service is not installed, leaves the menu working.
+			string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OliveService.exe");
+			File.Move(program, program + ".hidden");
+			try
+			{
+				tray.Click("&Start Olive");
+				Assert.True(Tray.WaitFor(() => !Tray.Field<bool>(tray.Manager, "working")));
+			}
+			finally
+			{
+				File.Move(program + ".hidden", program);
+			}
+
 			File.Delete(Tray.Opened);
 			tray.Click("&Start Olive");
 			Assert.True(tray.Shows(Color.Green));
