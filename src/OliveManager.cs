@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using STA.Settings;
@@ -286,6 +287,9 @@ namespace TrayTest
 			handleStatusUpdate();
 		}
 
+		// Reports arrive on several threads at once; one at a time, the states reach the icon's
+		// thread in the order they were worked out, so a late one cannot undo a newer one.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void handleStatusUpdate()
 		{
 			CurrentStatus = OliveService.CurrentStatus();

@@ -97,7 +97,11 @@ namespace TrayTest.Tests
 		public void Connected()
 		{
 			if (OliveService.CurrentStatus() != ServiceControllerStatus.Running)
+			{
+				// The icon follows the stop first, so that a green from before is not taken.
+				Assert.True(Shows(Color.Red));
 				OliveService.PerformAction(OliveService.ServiceAction.START);
+			}
 			Assert.True(Shows(Color.Green));
 			Assert.True(WaitFor(() => Field<object>(Manager, "oliveState").Equals(OliveManager.OliveState.GREEN)));
 		}
