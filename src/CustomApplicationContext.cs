@@ -51,7 +51,7 @@ namespace TrayTest
 			{
 				this.aboutForm = new About();
 				// Clearing the field on close lets the next request create a fresh window.
-				this.aboutForm.Closed += this.mainForm_Closed;
+				this.aboutForm.Closed += this.aboutForm_Closed;
 				aboutForm.Show();
 			}
 			else
@@ -98,7 +98,7 @@ namespace TrayTest
 		{
 		}
 
-		void mainForm_Closed(object sender, EventArgs e)
+		void aboutForm_Closed(object sender, EventArgs e)
 		{
 			this.aboutForm = null;
 		}
