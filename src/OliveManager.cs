@@ -209,8 +209,7 @@ namespace TrayTest
 			// installed; working is cleared all the same and the status is read again below.
 			try
 			{
-				ServiceControllerStatus currentStatus = del.EndInvoke(iar);
-				this.CurrentStatus = currentStatus;
+				this.CurrentStatus = del.EndInvoke(iar);
 			}
 			catch (Exception)
 			{
