@@ -323,7 +323,7 @@ namespace TrayTest
 			if (oliveState != newState)
 			{
 				notifyIcon.Icon = icons[newState];
-				int port = 3;
+				int flags = 3;
 				switch (newState)
 				{
 					case OliveState.RED:
@@ -335,7 +335,7 @@ namespace TrayTest
 						break;
 					case OliveState.GREEN:
 						// Points the system proxy at the loopback port the client reported.
-						TrayTest.Proxifier.proxy("127.0.0.1:" + this.clientStatus.port, port);
+						TrayTest.Proxifier.proxy("127.0.0.1:" + this.clientStatus.port, flags);
 						notifyIcon.ShowBalloonTip(1000, "Olive", "Olive is now connected", ToolTipIcon.Info);
 						if (this.openOnStart)
 						{
